@@ -22,3 +22,14 @@ namespace ExpressDwgCleaner {
 		}
 	}
 }
+
+namespace ExpressDwgCleaner {
+	/// <summary>
+	/// Base of the errors that the Lisp functions throw; AutoCAD shows the message.
+	/// </summary>
+	public class LispException : System.Exception {
+		public LispException(string message)
+		: base(message) {
+		}
+	}
+}
