@@ -46,12 +46,7 @@ namespace ExpressDwgCleaner
 
         [LispFunction("DxPurge")]
         public static object DxPurge(ResultBuffer args)
-        {
-            var values = Arguments(args, 1);
-            int count = 0;
-            InTransaction(db => count = db.DxPurge(GetInt(values[0], "entier")));
-            return count;
-        }
+            => Purge(args, (db, flags) => db.DxPurge(flags));
 
         [LispFunction("LayerFilterRemoveAll")]
         public static object LayerFilterRemoveAll(ResultBuffer args)
@@ -78,12 +73,7 @@ namespace ExpressDwgCleaner
 
         [LispFunction("PurgePointCloud")]
         public static object PurgePointCloud(ResultBuffer args)
-        {
-            var values = Arguments(args, 1);
-            int count = 0;
-            InTransaction(db => count = db.PurgePointCloud(GetInt(values[0], "entier")));
-            return count;
-        }
+            => Purge(args, (db, flag) => db.PurgePointCloud(flag));
 
         [LispFunction("MTextToText")]
         public static object MTextToText(ResultBuffer args)
@@ -106,6 +96,17 @@ namespace ExpressDwgCleaner
                 tr.Commit();
             }
             return true;
+        }
+
+        /// <summary>
+        /// Runs a purge with the flags given as the one argument and returns its count.
+        /// </summary>
+        static object Purge(ResultBuffer args, System.Func<Database, int, int> purge)
+        {
+            var flags = GetInt(Arguments(args, 1)[0], "entier");
+            int count = 0;
+            InTransaction(db => count = purge(db, flags));
+            return count;
         }
 
         static TypedValue[] Arguments(ResultBuffer args, int count)

@@ -46,7 +46,6 @@ namespace Autodesk.AutoCAD.Colors
     public enum ColorMethod
     {
         ByLayer = 192,
-        ByBlock = 193,
         ByAci = 195
     }
 
@@ -62,13 +61,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum LispDataType
     {
-        Double = 5001,
         Int16 = 5003,
         Text = 5005,
         ObjectId = 5006,
         Int32 = 5010,
-        Nil = 5019,
-        T_atom = 5021
+        Nil = 5019
     }
 
     public struct TypedValue

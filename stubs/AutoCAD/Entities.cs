@@ -29,8 +29,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum AnnotativeStates
     {
         False,
-        True,
-        NotApplicable
+        True
     }
 
     public abstract class Entity : DBObject

@@ -11,7 +11,7 @@ using Exception = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public struct ObjectId : IEquatable<ObjectId>
+    public struct ObjectId
     {
         internal readonly DBObject Object;
 
@@ -27,18 +27,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public DBObject GetObject(OpenMode mode) => Database.TransactionManager.TopTransaction.GetObject(this, mode);
 
-        public bool Equals(ObjectId other) => Object == other.Object;
-        public override bool Equals(object obj) => obj is ObjectId id && Equals(id);
-        public override int GetHashCode() => Object == null ? 0 : Object.GetHashCode();
-        public static bool operator ==(ObjectId a, ObjectId b) => a.Equals(b);
-        public static bool operator !=(ObjectId a, ObjectId b) => !a.Equals(b);
+        public override bool Equals(object obj) => obj is ObjectId id && id.Object == Object;
+        public override int GetHashCode() => Object?.GetHashCode() ?? 0;
+        public static bool operator ==(ObjectId a, ObjectId b) => a.Object == b.Object;
+        public static bool operator !=(ObjectId a, ObjectId b) => a.Object != b.Object;
     }
 
     public class ObjectIdCollection : IEnumerable
     {
         readonly List<ObjectId> ids = new List<ObjectId>();
 
-        public int Count => ids.Count;
         public void Add(ObjectId id) => ids.Add(id);
         public IEnumerator GetEnumerator() => ids.GetEnumerator();
     }
@@ -119,12 +117,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         ObjectId Find(string key)
             => this.FirstOrDefault(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase)).Value;
 
-        public IEnumerator<DBDictionaryEntry> GetEnumerator()
-        {
-            for (int i = 0; i < entries.Count; i++)
-                if (!entries[i].Value.Object.IsErased)
-                    yield return entries[i];
-        }
+        public IEnumerator<DBDictionaryEntry> GetEnumerator() => entries.Where(e => !e.Value.Object.IsErased).GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -153,12 +146,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         SymbolTableRecord Find(string name)
             => records.FirstOrDefault(r => !r.IsErased && string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
 
-        public IEnumerator GetEnumerator()
-        {
-            for (int i = 0; i < records.Count; i++)
-                if (!records[i].IsErased)
-                    yield return records[i].ObjectId;
-        }
+        public IEnumerator GetEnumerator() => records.Where(r => !r.IsErased).Select(r => r.ObjectId).GetEnumerator();
     }
 
     public class LayerTable : SymbolTable { }

@@ -1,6 +1,8 @@
 // Example host: plays AutoCAD's part on the AutoCAD stand-in: builds a drawing and calls the
 // [LispFunction] named on the command line (see README), then lists the drawing.
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 
@@ -135,31 +137,25 @@ namespace ExampleHost
         static void List(Database db)
         {
             string Name(ObjectId id) => ((SymbolTableRecord)id.GetObject(OpenMode.ForRead)).Name;
-            foreach (var layer in ((LayerTable)db.LayerTableId.GetObject(OpenMode.ForRead)).Cast<ObjectId>()
-                .Select(id => (LayerTableRecord)id.GetObject(OpenMode.ForRead)))
+            IEnumerable<T> Open<T>(IEnumerable ids) => ids.Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).OfType<T>();
+            string Describe(Entity ent) => $"{ent.GetType().Name} on {ent.Layer} {Name(ent.LinetypeId)} colour {ent.Color.ColorIndex}"
+                + (ent is BlockReference br ? $" {Name(br.BlockTableRecord)} {br.Position}" : "")
+                + (ent is MText mtext ? " " + mtext.Contents : "")
+                + (ent is DBText text ? $" \"{text.TextString}\" {text.Position} {text.Justify} {Name(text.TextStyleId)} annotative {text.Annotative}" : "");
+            var layers = (LayerTable)db.LayerTableId.GetObject(OpenMode.ForRead);
+            foreach (var layer in Open<LayerTableRecord>(layers))
                 Console.WriteLine($"layer {layer.Name} {Name(layer.LinetypeObjectId)}"
                     + (layer.IsLocked ? " locked" : "") + (layer.ObjectId == db.Clayer ? " current" : ""));
-            foreach (ObjectId btrId in (BlockTable)db.BlockTableId.GetObject(OpenMode.ForRead))
+            foreach (var btr in Open<BlockTableRecord>((BlockTable)db.BlockTableId.GetObject(OpenMode.ForRead)))
             {
-                Console.WriteLine("block " + Name(btrId));
-                foreach (var ent in ((BlockTableRecord)btrId.GetObject(OpenMode.ForRead)).Cast<ObjectId>()
-                    .Select(id => (Entity)id.GetObject(OpenMode.ForRead)))
+                Console.WriteLine("block " + btr.Name);
+                foreach (var ent in Open<Entity>(btr))
                 {
-                    var br = ent as BlockReference;
-                    var text = ent as DBText;
-                    Console.WriteLine($"  {ent.GetType().Name} on {ent.Layer} {Name(ent.LinetypeId)} "
-                        + (br != null ? Name(br.BlockTableRecord) + " " + br.Position : "")
-                        + (ent is MText mtext ? mtext.Contents : "")
-                        + (text != null ? $"\"{text.TextString}\" {text.Position} {text.Justify} colour {text.Color.ColorIndex}"
-                            + $" {Name(text.TextStyleId)} annotative {text.Annotative}" : ""));
-                    foreach (ObjectId attId in (System.Collections.IEnumerable)br?.AttributeCollection ?? new ObjectId[0])
-                    {
-                        var att = (AttributeReference)attId.GetObject(OpenMode.ForRead);
-                        Console.WriteLine($"    {att.Tag} \"{att.TextString}\" colour {att.Color.ColorIndex} {Name(att.TextStyleId)} annotative {att.Annotative}");
-                    }
+                    Console.WriteLine("  " + Describe(ent));
+                    foreach (var att in Open<Entity>((ent as BlockReference)?.AttributeCollection ?? (IEnumerable)new ObjectId[0]))
+                        Console.WriteLine("    " + Describe(att));
                 }
             }
-            var layers = (LayerTable)db.LayerTableId.GetObject(OpenMode.ForRead);
             foreach (var dic in ((DBDictionary)db.NamedObjectsDictionaryId.GetObject(OpenMode.ForRead))
                 .Append(new DBDictionaryEntry("layer filters", layers.ExtensionDictionary)))
                 Console.WriteLine($"{dic.Key}: "
