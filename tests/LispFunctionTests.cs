@@ -146,6 +146,7 @@ namespace Tests
         {
             LispFunctions.NestExplodeBlocks(Args());
             Assert.Empty(All<BlockReference>(frame));
+            Assert.Empty(All<BlockReference>(ms));
             var texts = All<DBText>(frame);
             Assert.Equal(new[] { "N1", "porte" }, texts.Select(t => t.TextString));
             Assert.Equal("(5,6,0)", texts[1].Position.ToString());
@@ -159,6 +160,7 @@ namespace Tests
             var texts = All<DBText>(ms);
             Assert.Equal(new[] { "mur", "a", "b" }, texts.Select(t => t.TextString));
             Assert.Equal("(0,15,0)", texts[1].Position.ToString());
+            Assert.Equal(3, texts[1].Height);
             Assert.Equal("(0,10,0)", texts[2].Position.ToString());
         }
 

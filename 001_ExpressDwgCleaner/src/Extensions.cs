@@ -229,8 +229,10 @@ namespace ExpressDwgCleaner
             }
             catch (System.Exception x)
             {
-                // Errors are only reported on the command line. An owned transaction is then
-                // disposed without a commit, which rolls back all changes.
+                // A caller's transaction gets the error back. Else it is only reported on the
+                // command line, and the owned transaction is disposed without a commit.
+                if (!doCommit)
+                    throw;
                 Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage(x.Message);
             }
             finally
@@ -256,8 +258,7 @@ namespace ExpressDwgCleaner
 
             foreach (var btr in bt.Cast<ObjectId>()
                 .Select(id => (BlockTableRecord)tr.GetObject(id, OpenMode.ForRead))
-                .Where(btr => !btr.IsLayout
-                           && !btr.IsDependent
+                .Where(btr => !btr.IsDependent
                            && !btr.IsFromExternalReference
                            && !btr.IsFromOverlayReference))
             {
@@ -349,9 +350,6 @@ namespace ExpressDwgCleaner
                             if (attDef.IsMTextAttributeDefinition)
                             {
                                 var mtext = attDef.MTextAttributeDefinition;
-                                // The definition comes back in block coordinates, so its location
-                                // is moved by the reference transform.
-                                mtext.Location = mtext.Location.TransformBy(br.BlockTransform);
                                 owner.AppendEntity(mtext);
                                 tr.AddNewlyCreatedDBObject(mtext, true);
                             }
@@ -487,6 +485,7 @@ namespace ExpressDwgCleaner
 
                 txt.SetPropertiesFrom(mtext);
                 txt.TextString = s;
+                txt.Height = mtext.TextHeight;
                 txt.Position = pt;
                 txt.Justify = attach;
                 if (attach != AttachmentPoint.BaseLeft)

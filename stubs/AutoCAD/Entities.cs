@@ -185,6 +185,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get => (MText)mtextDefinition?.Clone();
             set => mtextDefinition = value;
         }
+
+        internal override void TransformBy(Matrix3d transform)
+        {
+            base.TransformBy(transform);
+            mtextDefinition = MTextAttributeDefinition;
+            mtextDefinition?.TransformBy(transform);
+        }
     }
 
     public class MText : Entity
