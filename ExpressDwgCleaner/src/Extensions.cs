@@ -92,7 +92,7 @@ namespace ExpressDwgCleaner
         /// <returns>Purged data link count.</returns>
         public static int DxPurge(this Database db, int flags)
         {
-            int tableLinkCount = 0;
+            int purged = 0;
 
             // Bit 1 of flags purges data links that have no Table among their targets; bit 2
             // purges links whose connection string is not an existing file. Both bits may be set,
@@ -108,7 +108,7 @@ namespace ExpressDwgCleaner
                 return 0;
 
             var dls = dic.GetObjects<DataLink>();
-            var tableClass = Autodesk.AutoCAD.Runtime.RXObject.GetClass(typeof(Table));
+            var tableClass = RXObject.GetClass(typeof(Table));
 
             foreach (var dl in dls)
             {
@@ -124,7 +124,7 @@ namespace ExpressDwgCleaner
                         dl.UpgradeOpen();
                         dl.Erase();
 
-                        tableLinkCount++;
+                        purged++;
                     }
                 }
 
@@ -135,11 +135,11 @@ namespace ExpressDwgCleaner
                     dl.UpgradeOpen();
                     dl.Erase();
 
-                    tableLinkCount++;
+                    purged++;
                 }
             }
 
-            return tableLinkCount;
+            return purged;
         }
         /// <summary>
         /// Remove all layer filters in a database.
@@ -198,12 +198,12 @@ namespace ExpressDwgCleaner
                 // ignores case.
                 List<string> unerasable = new List<string>() { "0", "DefPoints", "CN_BASE" };
 
-                var lTbl = db.LinetypeTableId.GetObject<LinetypeTable>();
-                var byLayer = lTbl["Bylayer"];
+                var linetypeTable = db.LinetypeTableId.GetObject<LinetypeTable>();
+                var byLayer = linetypeTable["Bylayer"];
                 // The map stores each layer's linetype before entities are moved, so an entity
                 // using Bylayer keeps the linetype its old layer gave it. Every entity layer must
                 // be in the map, or the indexer throws.
-                Dictionary<string, ObjectId> dict = ltbl.GetObjects<LayerTableRecord>()
+                Dictionary<string, ObjectId> layerLinetypes = ltbl.GetObjects<LayerTableRecord>()
                     .ToDictionary(ltr => ltr.Name, ltr => ltr.LinetypeObjectId);
 
                 db.BlockTableId.GetObject<BlockTable>()
@@ -212,7 +212,7 @@ namespace ExpressDwgCleaner
                     .ForEach(ent =>
                     {
                         if (ent.LinetypeId == byLayer)
-                            ent.LinetypeId = dict[ent.Layer];
+                            ent.LinetypeId = layerLinetypes[ent.Layer];
 
                         if (!unerasable.Contains(ent.Layer, System.StringComparer.OrdinalIgnoreCase))
                             ent.Layer = "CN_BASE";
@@ -264,10 +264,10 @@ namespace ExpressDwgCleaner
             {
                 tr.GetObject(btr.ObjectId, OpenMode.ForWrite);
 
-                foreach (var inscId in btr.Cast<ObjectId>()
+                foreach (var insertId in btr.Cast<ObjectId>()
                     .Where(id => id.ObjectClass.DxfName == "INSERT"))
                 {
-                    var br = (BlockReference)tr.GetObject(inscId, OpenMode.ForWrite);
+                    var br = (BlockReference)tr.GetObject(insertId, OpenMode.ForWrite);
                     var refBtr = (BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForRead);
 
                     bool reExplodable = false;
@@ -331,7 +331,7 @@ namespace ExpressDwgCleaner
                     {
                         // Single-line attribute references are copied into plain DBText so that
                         // their value survives the explode.
-                        var txt = attRef.ConvertToText<AttributeReference>();
+                        var txt = attRef.ConvertToText();
                         owner.AppendEntity(txt);
                         tr.AddNewlyCreatedDBObject(txt, true);
                     }
@@ -355,7 +355,7 @@ namespace ExpressDwgCleaner
                             }
                             else
                             {
-                                var txt = attDef.ConvertToText<AttributeDefinition>();
+                                var txt = attDef.ConvertToText();
                                 owner.AppendEntity(txt);
                                 tr.AddNewlyCreatedDBObject(txt, true);
                             }
@@ -407,9 +407,9 @@ namespace ExpressDwgCleaner
             var dic = db.GetNOD();
             if (dic.Contains("ACAD_POINTCLOUD_EX_DICT"))
             {
-                var pcDfDctId = dic.GetAt("ACAD_POINTCLOUD_EX_DICT");
+                var pointCloudDictId = dic.GetAt("ACAD_POINTCLOUD_EX_DICT");
 
-                foreach (var entry in (DBDictionary)pcDfDctId.GetObject(OpenMode.ForRead))
+                foreach (var entry in (DBDictionary)pointCloudDictId.GetObject(OpenMode.ForRead))
                 {
                     var id = entry.Value;
 
