@@ -25,7 +25,7 @@ namespace CustomAction
     /// RunInstaller(true) lets the setup's custom-action host find and create this installer class.
     /// </summary>
     [RunInstaller(true)]
-    public class LanlaVanToolsInstaller : System.Configuration.Install.Installer
+    public class LanlaVanToolsInstaller : Installer
     {
         private IContainer components;
 
@@ -34,7 +34,7 @@ namespace CustomAction
             InitializeComponent();
             // The handler is attached here because BeforeUninstall fires before Uninstall runs. At
             // that point SavedState still holds the folder that Install recorded.
-            this.BeforeUninstall += new System.Configuration.Install.InstallEventHandler(this.LanlaVanToolsInstaller_BeforeUninstall);
+            BeforeUninstall += LanlaVanToolsInstaller_BeforeUninstall;
         }
 
         public override void Install(IDictionary stateSaver)
@@ -90,7 +90,7 @@ namespace CustomAction
 
             // Trailing backslashes are trimmed before the value is saved. The saved value is later
             // combined with the bundle's relative path.
-            string target = Context.Parameters["target"].TrimEnd(new Char[] { '\\' });
+            string target = Context.Parameters["target"].TrimEnd('\\');
             stateSaver.Add("target", target);
             try
             {
@@ -110,7 +110,7 @@ namespace CustomAction
             base.Uninstall(savedState);
         }
 
-        private void LanlaVanToolsInstaller_BeforeUninstall(object sender, System.Configuration.Install.InstallEventArgs e)
+        private void LanlaVanToolsInstaller_BeforeUninstall(object sender, InstallEventArgs e)
         {
             try
             {
