@@ -21,9 +21,7 @@ namespace ExpressDwgCleaner {
 		: base("Type d'argument incorrect: " + s + " " + (tv.TypeCode == (int)LispDataType.Nil ? "nil" : tv.Value)) {
 		}
 	}
-}
 
-namespace ExpressDwgCleaner {
 	/// <summary>
 	/// Base of the errors that the Lisp functions throw; AutoCAD shows the message.
 	/// </summary>
